@@ -244,7 +244,7 @@ namespace AldeZo
         //======================== status row, called from worker threads ========================
         private void Ui(Action action)
         {
-            if (InvokeRequired) BeginInvoke(action);
+            if (IsHandleCreated) BeginInvoke(action);
             else action();
         }
 
