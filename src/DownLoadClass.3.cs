@@ -1206,10 +1206,8 @@ namespace AldeZo
 															Debug_log.Log("[Warning] : A QCN file is selected by user !", DlcWriter);
 															Debug_log.Log("[Warning] : Path and Filename is : " + QcnFile_PathAndName, DlcWriter);
 															// The directory is everything before the last
-															// backslash. If the path had no backslash,
-															// LastIndexOf would return -1 and Substring would
-															// throw.
-															QcnFile_Directory = QcnFile_PathAndName.Substring(0, QcnFile_PathAndName.LastIndexOf("\\"));
+															// separator, whichever separator the path uses.
+															QcnFile_Directory = Path.GetDirectoryName(QcnFile_PathAndName);
 															QcnFile_GotAFile = true;
 														}
 														else

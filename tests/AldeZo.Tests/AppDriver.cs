@@ -19,6 +19,8 @@ namespace AldeZo.Tests
     {
         static Form1 current;
         static Thread uiThread;
+        static AutoResetEvent startRequest = new AutoResetEvent(false), started = new AutoResetEvent(false);
+        static ManualResetEvent closed = new ManualResetEvent(false);
         public static readonly List<string> Boxes = new List<string>();
         public static string AppFolder => Path.GetDirectoryName(typeof(Form1).Assembly.Location);
 
@@ -70,24 +72,34 @@ namespace AldeZo.Tests
                 key.SetValue("ImageFolder", imageFolder ?? "");
             }
             lock (Boxes) Boxes.Clear();
-            ManualResetEvent ready = new ManualResetEvent(false);
-            uiThread = new Thread(() =>
+            if (uiThread == null)
             {
-                current = new Form1();
-                current.Load += (s, e) => ready.Set();
-                Application.Run(current);
-            });
-            uiThread.SetApartmentState(ApartmentState.STA);
-            uiThread.IsBackground = true;
-            uiThread.Start();
-            ready.WaitOne();
+                // One UI thread runs each test's window in turn, as Program.Main runs it.
+                uiThread = new Thread(() =>
+                {
+                    while (true)
+                    {
+                        startRequest.WaitOne();
+                        current = new Form1();
+                        current.Load += (s, e) => started.Set();
+                        Application.Run(current);
+                        closed.Set();
+                    }
+                });
+                uiThread.SetApartmentState(ApartmentState.STA);
+                uiThread.IsBackground = true;
+                uiThread.Start();
+            }
+            closed.Reset();
+            startRequest.Set();
+            started.WaitOne();
             return current;
         }
 
         public static void Close(Form1 form)
         {
             if (!form.IsDisposed) OnUi(() => { form.Close(); return 0; });
-            uiThread.Join(10000);
+            closed.WaitOne(10000);
         }
 
         public static bool WaitFor(Func<bool> condition, int seconds)
