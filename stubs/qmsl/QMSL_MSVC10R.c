@@ -1,5 +1,5 @@
 /* Stand-in for the phone's native diagnostic library QMSL_MSVC10R.dll: the QLIB_* functions
-   src/QLIB.cs declares, talking async-HDLC diagnostic packets (see /work/protocol.md) with the
+   src/QLIB.cs declares, talking async-HDLC diagnostic packets (see stubs/PROTOCOL.md) with the
    phone over ./COM<n> (raw, 115200 8N1). Handles are slot index + 1; slots are never freed. */
 #define _DEFAULT_SOURCE
 #include <errno.h>
