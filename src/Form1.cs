@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -155,11 +156,7 @@ namespace AldeZo
         {
             if (ImageFolder == null) return false;
             if (name == "AtLeastOne_OsImage") return GetTotalOSImages() > 0;
-            foreach (string file in ModemImages)
-            {
-                if (Path.GetFileNameWithoutExtension(file) == name) return File.Exists(ImageFolder + "\\" + file);
-            }
-            foreach (string file in OsImages)
+            foreach (string file in ModemImages.Concat(OsImages))
             {
                 if (Path.GetFileNameWithoutExtension(file) == name) return File.Exists(ImageFolder + "\\" + file);
             }

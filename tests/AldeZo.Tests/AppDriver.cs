@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using AldeZo;
@@ -39,20 +40,67 @@ namespace AldeZo.Tests
             dismisser.Start();
         }
 
+        /// <summary>How the next file or folder dialog is answered; null cancels it.</summary>
+        public static Action<Form> DialogAnswer;
+        /// <summary>While set, message boxes stay open.</summary>
+        public static bool HoldBoxes;
+
         static void CloseBoxes()
         {
             foreach (Form f in new List<Form>(Application.OpenForms.Cast()))
             {
-                if (f is Form1 || !f.Visible || !f.GetType().Name.Contains("MessageBox")) continue;
-                f.BeginInvoke(new Action(() =>
+                if (f is Form1 || !f.Visible) continue;
+                if (f.GetType().FullName.Contains("CommonDialog"))
                 {
-                    string text = "";
-                    foreach (Control c in f.Controls) text += c.Text + " ";
-                    lock (Boxes) Boxes.Add(f.Text + ": " + text);
-                    f.Close();
-                }));
+                    Action<Form> answer = DialogAnswer ?? (d => Click(d, "Cancel"));
+                    DialogAnswer = null;
+                    f.Invoke(new Action(() => answer(f)));
+                }
+                else if (f.GetType().Name.Contains("MessageBox") && !HoldBoxes)
+                {
+                    f.Invoke(new Action(() =>
+                    {
+                        string text = "";
+                        foreach (Control c in f.Controls) text += c.Text + " ";
+                        lock (Boxes) Boxes.Add(f.Text + ": " + text);
+                        Button ok = f.Controls.OfType<Button>().FirstOrDefault();
+                        if (ok != null) ok.PerformClick();
+                        else f.Close();
+                    }));
+                }
             }
         }
+
+        public static void Click(Form dialog, string button)
+        {
+            foreach (Control c in dialog.Controls)
+            {
+                if (c is Button && c.Text == button) ((Button)c).PerformClick();
+            }
+        }
+
+        /// <summary>Types the file name into the open-file dialog and clicks Open.</summary>
+        public static Action<Form> OpenFile(string path) => dialog =>
+        {
+            dialog.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.Text == "").Text = path;
+            Click(dialog, "Open");
+        };
+
+        /// <summary>Opens My Computer, the disk and each folder of the path in the folder tree, then clicks OK.</summary>
+        public static Action<Form> ChooseFolder(string path) => dialog =>
+        {
+            TreeView tree = dialog.Controls.OfType<TreeView>().First();
+            TreeNode node = tree.Nodes[0].Nodes.Cast<TreeNode>().First(n => n.Text == "My Computer");
+            node.Expand();
+            node = node.Nodes.Cast<TreeNode>().First(n => n.Text.StartsWith("HDD"));
+            foreach (string part in path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                node.Expand();
+                node = node.Nodes.Cast<TreeNode>().First(n => n.Text == part);
+            }
+            tree.SelectedNode = node;
+            Click(dialog, "OK");
+        };
 
         static IEnumerable<Form> Cast(this FormCollection forms)
         {
@@ -64,12 +112,15 @@ namespace AldeZo.Tests
             return (T)current.Invoke(func);
         }
 
-        /// <summary>The image folder as a user left it last time, then the window as the program runs it.</summary>
+        /// <summary>The image folder as a user left it last time (null: as the last run left it), then the window as the program runs it.</summary>
         public static Form1 StartWindow(string imageFolder)
         {
-            using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Form1.RegImageConfigPath))
+            if (imageFolder != null)
             {
-                key.SetValue("ImageFolder", imageFolder ?? "");
+                using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Form1.RegImageConfigPath))
+                {
+                    key.SetValue("ImageFolder", imageFolder);
+                }
             }
             lock (Boxes) Boxes.Clear();
             if (uiThread == null)
@@ -98,9 +149,12 @@ namespace AldeZo.Tests
 
         public static void Close(Form1 form)
         {
-            if (!form.IsDisposed) OnUi(() => { form.Close(); return 0; });
+            if (!WindowClosed) OnUi(() => { form.Close(); return 0; });
             closed.WaitOne(10000);
         }
+
+        /// <summary>The window's message loop has ended: the program would exit here.</summary>
+        public static bool WindowClosed => closed.WaitOne(0);
 
         public static bool WaitFor(Func<bool> condition, int seconds)
         {

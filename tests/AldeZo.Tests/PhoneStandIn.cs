@@ -12,10 +12,15 @@ namespace AldeZo.Tests
         readonly Process process;
         public static string Store => AppDriver.AppFolder + "/phone_store";
 
-        public PhoneStandIn(bool inDownloadMode = false)
+        public PhoneStandIn(bool inDownloadMode = false, byte[] partitionTable = null)
         {
             Phone.Unplug();
             if (Directory.Exists(Store)) Directory.Delete(Store, true);
+            if (partitionTable != null)
+            {
+                Directory.CreateDirectory(Store);
+                File.WriteAllBytes(Store + "/partition.bin", partitionTable);
+            }
             Environment.SetEnvironmentVariable("ANDROID_SERIAL", "tcp:127.0.0.1:" + FastbootPort);
             ProcessStartInfo start = new ProcessStartInfo("mono", "PhoneStandIn/PhoneStandIn.exe " + FastbootPort + (inDownloadMode ? " download" : ""))
             {
