@@ -62,6 +62,7 @@ namespace AldeZo.Tests
             Assert.EndsWith("__AMSS-COM", form.DownLoad.Debug_Log_Filename);
             Assert.Contains("[Restore] : QCN file for restore is : " + qcn, log);
             Assert.Contains("[Info] : All Processes are succeed. USB Cable can be Removed.", log);
+            Assert.Empty(AppDriver.Boxes);
             Assert.Equal(Color.GreenYellow.ToArgb(), AppDriver.StatusColor(form).ToArgb());
             Assert.Equal(images["amss.mbn"], phone.Stored("image_05.bin"));
             foreach (string id in held)
@@ -189,6 +190,23 @@ namespace AldeZo.Tests
             Assert.True(backupQcn);
             dlc.DownLoadClass_Closing();
             dlc.serialPort1.Close();
+        }
+
+        [Fact]
+        public void SecurityLock_UnlockMakesTheLockDue_LockClearsIt_NoPortChangesNothing()
+        {
+            phone = new PhoneStandIn();
+            ushort port = ushort.Parse(PortOf(0x0502, 0x3202).Substring(3));
+            Security_Lock.Flg_Security_NeedDoLock_Setting(false);
+
+            Assert.True(Security_Lock.Command_UnlockCommunication_OS(port));
+            Assert.True(Security_Lock.Flg_Security_NeedDoLock);
+            Assert.Equal("unlocked", File.ReadAllText(PhoneStandIn.Store + "/lock.txt"));
+            Assert.False(Security_Lock.Command_LockCommunication_OS(9999));
+            Assert.True(Security_Lock.Flg_Security_NeedDoLock);
+            Assert.True(Security_Lock.Command_LockCommunication_OS(port));
+            Assert.False(Security_Lock.Flg_Security_NeedDoLock);
+            Assert.Equal("locked", File.ReadAllText(PhoneStandIn.Store + "/lock.txt"));
         }
 
         [Fact]

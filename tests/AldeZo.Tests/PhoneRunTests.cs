@@ -44,6 +44,7 @@ namespace AldeZo.Tests
             string log = RunToTheEnd(400);
 
             Assert.Contains("[Info] : All Processes are succeed. USB Cable can be Removed.", log);
+            Assert.Empty(AppDriver.Boxes);
             Assert.Equal(Color.GreenYellow.ToArgb(), AppDriver.StatusColor(form).ToArgb());
             string imeiText = DownLoadClass.ImeiToString(imei.Take(9).ToArray());
             string backup = File.ReadAllText(AppDriver.AppFolder + "/QCN_File/" + imeiText + ".xml");
