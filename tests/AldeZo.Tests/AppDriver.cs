@@ -131,9 +131,15 @@ namespace AldeZo.Tests
                     while (true)
                     {
                         startRequest.WaitOne();
-                        current = new Form1();
-                        current.Load += (s, e) => started.Set();
-                        Application.Run(current);
+                        bool loaded = false;
+                        do
+                        {
+                            // The quit that Application.Exit leaves behind (EUU mode) ends a Run before its window loads.
+                            current = new Form1();
+                            current.Load += (s, e) => { loaded = true; started.Set(); };
+                            Application.Run(current);
+                        }
+                        while (!loaded);
                         closed.Set();
                     }
                 });
@@ -143,7 +149,7 @@ namespace AldeZo.Tests
             }
             closed.Reset();
             startRequest.Set();
-            started.WaitOne();
+            if (!started.WaitOne(30000)) throw new TimeoutException("the window did not open");
             return current;
         }
 
