@@ -162,6 +162,25 @@ namespace AldeZo.Tests
         /// <summary>The window's message loop has ended: the program would exit here.</summary>
         public static bool WindowClosed => closed.WaitOne(0);
 
+        /// <summary>Start clicked, then the run followed to its end.</summary>
+        public static void RunToTheEnd(Form1 form, int seconds)
+        {
+            OnUi(() => { form.button_Start.PerformClick(); return 0; });
+            Assert.True(WaitFor(() => RunEnded(form), seconds), "still running: " + Status(form));
+        }
+
+        /// <summary>A run still going is aborted, then the window is closed.</summary>
+        public static void Stop(Form1 form)
+        {
+            if (form == null || WindowClosed) return;
+            if (form.FlowThread != null && form.FlowThread.IsAlive)
+            {
+                OnUi(() => { form.button_Abort.PerformClick(); return 0; });
+                WaitFor(() => RunEnded(form), 15);
+            }
+            Close(form);
+        }
+
         public static bool WaitFor(Func<bool> condition, int seconds)
         {
             Stopwatch watch = Stopwatch.StartNew();

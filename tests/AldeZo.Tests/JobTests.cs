@@ -21,11 +21,7 @@ namespace AldeZo.Tests
         {
             AppDriver.HoldBoxes = false;
             EUU_Mode.EUU_Flag_Enable = false;
-            if (form != null && !AppDriver.WindowClosed)
-            {
-                if (form.FlowThread != null && form.FlowThread.IsAlive) AppDriver.OnUi(() => { form.button_Abort.PerformClick(); return 0; });
-                AppDriver.Close(form);
-            }
+            AppDriver.Stop(form);
             phone?.Dispose();
         }
 
@@ -34,11 +30,7 @@ namespace AldeZo.Tests
             AppDriver.OnUi(() => { form.button_Start.PerformClick(); return 0; });
         }
 
-        void RunToTheEnd(int seconds)
-        {
-            Start();
-            Assert.True(AppDriver.WaitFor(() => AppDriver.RunEnded(form), seconds), "still running: " + AppDriver.Status(form));
-        }
+        void RunToTheEnd(int seconds) => AppDriver.RunToTheEnd(form, seconds);
 
         string ImportantInformation => AppDriver.OnUi(() => form.label_ImportantInformation.Text);
 

@@ -21,9 +21,7 @@ namespace AldeZo.Tests
 
         public void Dispose()
         {
-            AppDriver.OnUi(() => { form.button_Abort.PerformClick(); return 0; });
-            AppDriver.WaitFor(() => AppDriver.RunEnded(form), 15);
-            AppDriver.Close(form);
+            AppDriver.Stop(form);
         }
 
         [Fact]

@@ -15,19 +15,8 @@ namespace AldeZo.Tests
 
         public void Dispose()
         {
-            if (form != null)
-            {
-                if (form.FlowThread != null && form.FlowThread.IsAlive) AppDriver.OnUi(() => { form.button_Abort.PerformClick(); return 0; });
-                AppDriver.Close(form);
-            }
+            AppDriver.Stop(form);
             phone?.Dispose();
-        }
-
-        string RunToTheEnd(int seconds)
-        {
-            AppDriver.OnUi(() => { form.button_Start.PerformClick(); return 0; });
-            Assert.True(AppDriver.WaitFor(() => AppDriver.RunEnded(form), seconds), "still running: " + AppDriver.Status(form));
-            return File.ReadAllText(form.DownLoad.Debug_Log_Filename + ".txt");
         }
 
         [Fact]
@@ -41,7 +30,8 @@ namespace AldeZo.Tests
             byte[][] nvBefore = nvFiles.Select(phone.Stored).ToArray();
             form = AppDriver.StartWindow(images.Path);
 
-            string log = RunToTheEnd(400);
+            AppDriver.RunToTheEnd(form, 400);
+            string log = File.ReadAllText(form.DownLoad.Debug_Log_Filename + ".txt");
 
             Assert.Contains("[Info] : All Processes are succeed. USB Cable can be Removed.", log);
             Assert.Empty(AppDriver.Boxes);
