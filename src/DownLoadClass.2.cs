@@ -242,23 +242,26 @@ namespace AldeZo
             StreamingDL_ResetPacket(ref pactsend);
             try
             {
-                // In this branch the port is closed but not disposed, unlike the else branch. If
-                // the reset write throws, the port stays open and the flags stay set.
+                // In this branch the port is closed but not disposed, unlike the else branch. The
+                // port is closed and the flags are cleared even if the reset write throws.
                 serialPort1.Write(pactsend.buf, 0, pactsend.length + 1);
                 serialPort1.DiscardInBuffer();
                 serialPort1.DiscardOutBuffer();
-                serialPort1.Close();
-                Connect = false;                        //Can not writing.   Within "writing thread" have the condition
-                HexTransfer_enable = false;
-                HexReceive_enable = false;
-                SDL_Receice_enable = false;
-                SDL_Transfer_enable = false;
             }
             catch (Exception e)
             {
                 Mform.Label2SetText(e.ToString(), groupNum);
                 Debug_log.Log("[Error] : [In UsbAbort()] : Exception...  in SDL_Transfer_enable==true, ResetPacket", DlcWriter);
                 Flg_ProcessNeed_GotoQuitProcess = true;
+            }
+            finally
+            {
+                serialPort1.Close();
+                Connect = false;                        //Can not writing.   Within "writing thread" have the condition
+                HexTransfer_enable = false;
+                HexReceive_enable = false;
+                SDL_Receice_enable = false;
+                SDL_Transfer_enable = false;
             }
         }
         else
@@ -415,7 +418,7 @@ namespace AldeZo
             bool ret2 = false;
             outer = "";
 
-            System.Diagnostics.Process process = new System.Diagnostics.Process();
+            using System.Diagnostics.Process process = new System.Diagnostics.Process();
             // The current directory is set to the executable folder so the relative name
             // "fastboot.exe" is found there. This changes the working directory of the whole
             // process.
@@ -532,7 +535,7 @@ namespace AldeZo
                 bool ret2 = false;
                 outer = "";
 
-                System.Diagnostics.Process process = new System.Diagnostics.Process();
+                using System.Diagnostics.Process process = new System.Diagnostics.Process();
                 System.IO.Directory.SetCurrentDirectory(Mform.ExeFile_Directory());
                 process.StartInfo.RedirectStandardError = true;
                 process.StartInfo.UseShellExecute = false;
@@ -671,7 +674,7 @@ namespace AldeZo
                 bool ret2 = false;
                 result = "";
 
-                System.Diagnostics.Process process = new System.Diagnostics.Process();
+                using System.Diagnostics.Process process = new System.Diagnostics.Process();
                 System.IO.Directory.SetCurrentDirectory(Mform.ExeFile_Directory());
                 process.StartInfo.RedirectStandardError = true;
                 process.StartInfo.UseShellExecute = false;
@@ -682,6 +685,15 @@ namespace AldeZo
                 ret2 = process.WaitForExit(time_longest);
                 if (ret2 == false)         // false → Time is out !!
                 {
+                    // The timed-out fastboot is killed so that a retry does not run beside it.
+                    try
+                    {
+                        process.Kill();
+                    }
+                    catch (Exception e)
+                    {
+                        Debug_log.Log("[Exception] : [In FastbootDLImage_NewArch()] : kill process exception is : " + e.ToString(), DlcWriter);
+                    }
                     if (i < 2)
                     {
                         Debug_log.Log("[Warning] : [In FastbootDLImage_NewArch()] : Fastboot.exe Timeout...   timeout times is : " + i.ToString(), DlcWriter);
@@ -709,8 +721,7 @@ namespace AldeZo
 
                     result = process.StandardError.ReadLine();
                     Debug_log.Log("[Fastboot] : [In FastbootDLImage()] : result is : " + result, DlcWriter);
-                    // "waiting for device" shows an OK-only box. The check for Yes is therefore
-                    // always true and the second box always appears. The loop then retries with no
+                    // "waiting for device" shows an OK-only box. The loop then retries with no
                     // limit check, so a third try that ends here falls out to the final -1.
                     if (result.Contains("waiting for device") == true)
                     {
@@ -719,7 +730,7 @@ namespace AldeZo
                         MessageBoxButtons buttons = MessageBoxButtons.OK;
                         MessageBoxIcon icon = MessageBoxIcon.Warning;
                         DialogResult result3 = MessageBox.Show(text, caption, buttons, icon);
-                        if (result3 != DialogResult.Yes)
+                        if (result3 != DialogResult.OK)
                         {
                             MessageBox.Show("??");
                         }
@@ -764,7 +775,7 @@ namespace AldeZo
         {
             string result;
 
-            System.Diagnostics.Process process = new System.Diagnostics.Process();
+            using System.Diagnostics.Process process = new System.Diagnostics.Process();
             System.IO.Directory.SetCurrentDirectory(Mform.ExeFile_Directory());
             process.StartInfo.RedirectStandardError = true;
             process.StartInfo.UseShellExecute = false;
@@ -812,7 +823,7 @@ namespace AldeZo
             bool ret2 = false;
             string result;
 
-            System.Diagnostics.Process process = new System.Diagnostics.Process();
+            using System.Diagnostics.Process process = new System.Diagnostics.Process();
             System.IO.Directory.SetCurrentDirectory(Mform.ExeFile_Directory());
             process.StartInfo.RedirectStandardError = true;
             process.StartInfo.UseShellExecute = false;
@@ -889,7 +900,7 @@ namespace AldeZo
         /// </summary>
         public void FastbootReboot()
         {
-            System.Diagnostics.Process process = new System.Diagnostics.Process();
+            using System.Diagnostics.Process process = new System.Diagnostics.Process();
             process.StartInfo.FileName = "fastboot.exe";
             process.StartInfo.Arguments = "reboot";
             process.StartInfo.UseShellExecute = false;

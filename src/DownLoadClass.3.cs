@@ -1584,8 +1584,7 @@ namespace AldeZo
 						while (dialogResult != DialogResult.OK);
 					}
 				}
-				// The log is closed on every path except abort. An aborted run leaves DlcWriter
-				// open.
+				// The log is closed here, or on the abort path below.
 				DlcWriter.Close();
 			}
 			// Abort skips the result reporting above and only releases the port and shows the quit
@@ -1601,6 +1600,10 @@ namespace AldeZo
 				Mform.Information_Set_TextColor(255, 0, 0);
 				Mform.Information_Set_Text("Process : Quit");
 				Mform.ImportantInformation_Set_Text("Process Finished. Now, You can remove USB Cable.");
+				if (DlcWriter != null)
+				{
+					DlcWriter.Close();
+				}
 			}
 			// In EUU mode the tool handles a single device, so the whole application closes once
 			// this run ends.

@@ -56,16 +56,17 @@ namespace AldeZo
                                 serialPort1.WriteTimeout = 3000;
                                 try
                                 {
+                                    // The listener thread sets this field when a reply arrives. It
+                                    // is cleared before the hello is written so that a value left
+                                    // from an earlier exchange is not taken as the reply, and a
+                                    // quick reply is kept.
+                                    StreamingDLResponse_CurrentState = 0;
                                     // The write covers length + 1 bytes of buf, so the packet
                                     // builder is expected to leave the framed packet at indexes 0
                                     // through length.
                                     serialPort1.Write(TxPacket.buf, 0, TxPacket.length + 1);
                                     SDLState = SDLProgram_status.SDLP_HELLO_RSP;
                                     packetsCRC = 0;
-                                    // The listener thread sets this field when a reply arrives. It
-                                    // is cleared before the hello reply is polled so that a value
-                                    // left from an earlier exchange is not taken as the reply.
-                                    StreamingDLResponse_CurrentState = 0;
                                 }
                                 catch (Exception msg)
                                 {
@@ -331,6 +332,15 @@ namespace AldeZo
                                 break;
                             }
                         #endregion
+                        #region SDLP_FINISH
+                        case SDLProgram_status.SDLP_FINISH:
+                            {
+                                // A close acknowledgement ends the exchange with the tables not
+                                // compared, so the method returns false.
+                                SDLState = SDLProgram_status.SDLP_EXIT;
+                                break;
+                            }
+                        #endregion
                     }
                 }
             }
@@ -359,7 +369,7 @@ namespace AldeZo
         /// </summary>
         private bool OpenFileSplit()
         {
-            StreamReader sr;
+            StreamReader sr = null;
             IntelHexType IntelHex;
             string HexDataTemp;
             int indexHex, ii;
@@ -416,6 +426,10 @@ namespace AldeZo
             catch (Exception msg)
             {
                 MessageBox.Show(msg.Message.ToString());
+                if (sr != null)
+                {
+                    sr.Close();
+                }
                 ret = false;
             }
             return ret;
@@ -454,10 +468,12 @@ namespace AldeZo
                     catch (System.TimeoutException)
                     {
                         hdlc_status = HDLC_state.HDLC_PACKET_REVD;
+                        break;
                     }
                     catch (Exception exp)
                     {
                         hdlc_status = HDLC_state.HDLC_PACKET_REVD;
+                        break;
                     }
                     switch (hdlc_status)
                     {
@@ -499,8 +515,17 @@ namespace AldeZo
                                 if (val == ASYNC_HDLC_ESC)
                                 {
                                     // The escaped byte is XORed with 0x20. For example, the escape
-                                    // followed by 0x5E gives 0x7E.
-                                    val = (int)serialPort1.ReadByte();
+                                    // followed by 0x5E gives 0x7E. A failed read ends the read as
+                                    // the first read does.
+                                    try
+                                    {
+                                        val = (int)serialPort1.ReadByte();
+                                    }
+                                    catch (Exception)
+                                    {
+                                        hdlc_status = HDLC_state.HDLC_PACKET_REVD;
+                                        break;
+                                    }
                                     if (val == -1)
                                     {
                                         hdlc_status = HDLC_state.HDLC_HUNT_FOR_FLAG;
@@ -646,8 +671,8 @@ namespace AldeZo
             {
                 Mform.progressBar_UpdataProcess(0, groupNum);
                 Mform.Label3SetText("0", groupNum);
-                Mform.Label5SetText(HEXFILE_DATA.Length.ToString(), groupNum);
-                Mform.progressBar_UpdataMaximumValue(HEXFILE_DATA.Length, groupNum);
+                Mform.Label5SetText(HEXFILE_DATA_COUNT.ToString(), groupNum);
+                Mform.progressBar_UpdataMaximumValue((int)HEXFILE_DATA_COUNT, groupNum);
                 Mform.Label2SetText("Processing DMSS DL HEX FILE...", groupNum);
                 DevcieResponse = DeviceResponse.TRANS;
                 while (DevcieResponse != DeviceResponse.EXIT)
@@ -673,7 +698,7 @@ namespace AldeZo
                                 // the buffer is sized for 16 bytes per line.
                                 if (TotalLength >= HEXFILE_DATA_COUNT)
                                 {
-                                    Mform.Label3SetText(HEXFILE_DATA.Length.ToString(), groupNum);
+                                    Mform.Label3SetText(HEXFILE_DATA_COUNT.ToString(), groupNum);
                                     GoCommandPacket(GoStartAddress);
                                     DevcieResponse = DeviceResponse.EXIT;
                                     SDL_enable = true;

@@ -161,14 +161,14 @@ namespace AldeZo
                                     serialPort1.WriteTimeout = 5000;
                                     try
                                     {
+                                        // Clears the last response before the write so that a
+                                        // reply left over from an earlier step is not taken as
+                                        // the answer to this hello, and a quick reply is kept.
+                                        StreamingDLResponse_CurrentState = (byte)0;
                                         serialPort1.Write(pkt.buf, 0, pkt.length + 1);
 
                                         _sdlpStatus = SDLProgram_status.SDLP_HELLO_RSP;
                                         SdlpTryTimes = 0;
-                                        // Clears the last response so that a reply left over from
-                                        // an earlier step is not taken as the answer to this
-                                        // hello.
-                                        StreamingDLResponse_CurrentState = (byte)0;
                                        
                                     }
                                     catch (System.Exception e)

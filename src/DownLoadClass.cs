@@ -394,7 +394,9 @@ namespace AldeZo
             // CreateSubKey both opens and creates the key under HKEY_LOCAL_MACHINE, so the first
             // run writes to the registry, and writing there normally requires administrator
             // rights.
-            RegImageConfig = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(regKeyPath).CreateSubKey("AlririoDLToolsConfig");
+            using (Microsoft.Win32.RegistryKey SoftwareKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(regKeyPath)) {
+                RegImageConfig = SoftwareKey.CreateSubKey("AlririoDLToolsConfig");
+            }
             // On first run an empty ImageFolder value is written and DLImageFolder and ImageFolder
             // stay null; only a later run reads the stored string back.
             if (RegImageConfig.GetValue("ImageFolder", null) is null) {
@@ -449,7 +451,9 @@ namespace AldeZo
             Mform = fm;
             string regKeyPath = @"SOFTWARE\";//Registers config
 
-            RegImageConfig = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(regKeyPath).CreateSubKey("AlririoDLToolsConfig");
+            using (Microsoft.Win32.RegistryKey SoftwareKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(regKeyPath)) {
+                RegImageConfig = SoftwareKey.CreateSubKey("AlririoDLToolsConfig");
+            }
             if (RegImageConfig.GetValue("ImageFolder", null) is null) {
                 RegImageConfig.SetValue("ImageFolder", "", Microsoft.Win32.RegistryValueKind.String);
             }

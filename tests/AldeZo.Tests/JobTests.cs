@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using AldeZo;
 using Microsoft.Win32;
@@ -180,7 +181,17 @@ namespace AldeZo.Tests
             File.WriteAllBytes(images.Path + "/partition.mbn", new byte[300]);
             Assert.True(dlc.CheckPartition(ref backupQcn));
             Assert.True(backupQcn);
+
+            // With an image left open, the close is acknowledged: the check ends, false.
+            pkt_buffer open = new pkt_buffer(32);
+            dlc.StreamingDL_OpenMultiImagePacket(DownLoadClass.OpenMultiImageType.DSP1, ref open);
+            dlc.serialPort1.Write(open.buf, 0, open.length + 1);
+            bool acknowledged = false;
+            Task<bool> check = Task.Run(() => dlc.CheckPartition(ref acknowledged));
+            bool ended = check.Wait(30000);
             dlc.DownLoadClass_Closing();
+            Assert.True(ended, "CheckPartition still running after the close acknowledgement");
+            Assert.False(check.Result);
             dlc.serialPort1.Close();
         }
 

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.IO.Ports;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using AldeZo;
 using Microsoft.Win32;
@@ -44,6 +46,30 @@ namespace AldeZo.Tests
 
             ChangeMode.MakePacket_FTM_To_Download_ResetCommand(ref pkt);
             Assert.Equal(new byte[] { 0x7E, 0x4B, 0x0B, 0x64, 0x00, 0xEF, 0x01, 0x7E }, Frame(pkt));
+        }
+
+        [DllImport("libc")] static extern int posix_openpt(int flags);
+        [DllImport("libc")] static extern int grantpt(int fd);
+        [DllImport("libc")] static extern int unlockpt(int fd);
+        [DllImport("libc")] static extern IntPtr ptsname(int fd);
+        [DllImport("libc")] static extern IntPtr write(int fd, byte[] buf, UIntPtr count);
+        [DllImport("libc")] static extern int close(int fd);
+
+        [Fact]
+        public void ReceivedFrame_ReadTimeoutAfterAnEscape_EndsTheRead()
+        {
+            int master = posix_openpt(2 | 0x100);
+            Assert.True(master >= 0 && grantpt(master) == 0 && unlockpt(master) == 0);
+            dlc.serialPort1 = new SerialPort(Marshal.PtrToStringAnsi(ptsname(master)), 115200);
+            dlc.serialPort1.Open();
+            dlc.serialPort1.ReadTimeout = 500;
+            write(master, new byte[] { 0x7E, 0x02, 0x7D }, (UIntPtr)3);
+            dlc.HexReceive_enable = true;
+            byte[] buf = new byte[dlc.MaxPacketSize + 1];
+            Assert.Equal(1, dlc.Recevice_packet(ref buf));
+            Assert.Equal(0x02, buf[0]);
+            dlc.serialPort1.Close();
+            close(master);
         }
 
         [Fact]
