@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using AldeZo;
 using Microsoft.Win32;
@@ -186,12 +185,14 @@ namespace AldeZo.Tests
             pkt_buffer open = new pkt_buffer(32);
             dlc.StreamingDL_OpenMultiImagePacket(DownLoadClass.OpenMultiImageType.DSP1, ref open);
             dlc.serialPort1.Write(open.buf, 0, open.length + 1);
-            bool acknowledged = false;
-            Task<bool> check = Task.Run(() => dlc.CheckPartition(ref acknowledged));
-            bool ended = check.Wait(30000);
+            bool acknowledged = false, result = true;
+            Thread check = new Thread(() => result = dlc.CheckPartition(ref acknowledged));
+            check.Start();
+            bool ended = check.Join(30000);
             dlc.DownLoadClass_Closing();
             Assert.True(ended, "CheckPartition still running after the close acknowledgement");
-            Assert.False(check.Result);
+            check.Join();
+            Assert.False(result);
             dlc.serialPort1.Close();
         }
 
