@@ -22,6 +22,7 @@ namespace AldeZo.Tests
         static Thread uiThread;
         static AutoResetEvent startRequest = new AutoResetEvent(false), started = new AutoResetEvent(false);
         static ManualResetEvent closed = new ManualResetEvent(false);
+        static Exception startError;
         public static readonly List<string> Boxes = new List<string>();
         public static string AppFolder => Path.GetDirectoryName(typeof(Form1).Assembly.Location);
 
@@ -132,14 +133,23 @@ namespace AldeZo.Tests
                     {
                         startRequest.WaitOne();
                         bool loaded = false;
-                        do
+                        try
                         {
-                            // The quit that Application.Exit leaves behind (EUU mode) ends a Run before its window loads.
-                            current = new Form1();
-                            current.Load += (s, e) => { loaded = true; started.Set(); };
-                            Application.Run(current);
+                            do
+                            {
+                                // The quit that Application.Exit leaves behind (EUU mode) ends a Run before its window loads.
+                                current = new Form1();
+                                current.Load += (s, e) => { loaded = true; started.Set(); };
+                                Application.Run(current);
+                            }
+                            while (!loaded);
                         }
-                        while (!loaded);
+                        catch (Exception e) when (!loaded)
+                        {
+                            // No window can be made, as without an X display: the waiting test is told why.
+                            startError = e;
+                            started.Set();
+                        }
                         closed.Set();
                     }
                 });
@@ -148,8 +158,10 @@ namespace AldeZo.Tests
                 uiThread.Start();
             }
             closed.Reset();
+            startError = null;
             startRequest.Set();
             if (!started.WaitOne(30000)) throw new TimeoutException("the window did not open");
+            if (startError != null) throw new InvalidOperationException("the window did not open", startError);
             return current;
         }
 

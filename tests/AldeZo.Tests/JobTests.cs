@@ -120,6 +120,8 @@ namespace AldeZo.Tests
 
             AppDriver.HoldBoxes = false;
             Assert.True(AppDriver.WaitFor(() => AppDriver.WindowClosed, 20), "the window is still open");
+            // Application.Exit posts its quit after the window has closed: the next window starts once it is posted.
+            Assert.True(AppDriver.WaitFor(() => AppDriver.RunEnded(form), 20), "the run is still going");
         }
 
         [Fact]
