@@ -29,6 +29,8 @@ namespace AldeZo.Tests
         static AppDriver()
         {
             Directory.SetCurrentDirectory(AppFolder);
+            // The file dialog can open on the desktop, and its Open needs that folder, as a user's machine has it.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
             Thread dismisser = new Thread(() =>
             {
                 while (true)
@@ -137,9 +139,13 @@ namespace AldeZo.Tests
                         {
                             do
                             {
-                                // The quit that Application.Exit leaves behind (EUU mode) ends a Run before its window loads.
-                                current = new Form1();
-                                current.Load += (s, e) => { loaded = true; started.Set(); };
+                                // The quit that Application.Exit leaves behind (EUU mode) ends the next Run once its loop
+                                // runs: the window has started when its loop handles a message of its own.
+                                Form1 form = current = new Form1();
+                                form.Load += (s, e) => form.BeginInvoke(new Action(() =>
+                                {
+                                    if (form == current && !form.IsDisposed) { loaded = true; started.Set(); }
+                                }));
                                 Application.Run(current);
                             }
                             while (!loaded);
