@@ -65,6 +65,9 @@ namespace AldeZo
             Controls.Add(new Label { Text = "Image folder :", Location = new Point(12, 15), AutoSize = true });
             textBox_ImageFolder.SetBounds(100, 12, 420, 22);
             textBox_ImageFolder.ReadOnly = true;
+            // Not a tab stop, so the window opens with no caret: on Mono one caret is shared by the window and the file
+            // dialog that the download thread opens, and two threads changing it at once can crash the program.
+            textBox_ImageFolder.TabStop = false;
             button_ImageFolder.SetBounds(528, 10, 100, 26);
             button_ImageFolder.Text = "Browse...";
             button_ImageFolder.Click += button_ImageFolder_Click;

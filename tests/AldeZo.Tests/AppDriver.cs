@@ -56,8 +56,9 @@ namespace AldeZo.Tests
                 if (f.GetType().FullName.Contains("CommonDialog"))
                 {
                     Action<Form> answer = DialogAnswer ?? (d => Click(d, "Cancel"));
-                    DialogAnswer = null;
                     f.Invoke(new Action(() => answer(f)));
+                    // Kept until it has been given, so a dialog not yet ready for it gets it on the next round.
+                    DialogAnswer = null;
                 }
                 else if (f.GetType().Name.Contains("MessageBox") && !HoldBoxes)
                 {
@@ -78,7 +79,8 @@ namespace AldeZo.Tests
         {
             foreach (Control c in dialog.Controls)
             {
-                if (c is Button && c.Text == button) ((Button)c).PerformClick();
+                // Focused first, as the mouse does: the text box's caret goes on the dialog's own thread before the dialog closes.
+                if (c is Button && c.Text == button) { c.Focus(); ((Button)c).PerformClick(); }
             }
         }
 
