@@ -118,7 +118,7 @@ namespace AldeZo
             Int32 BinaryLength = 0;
             byte[] dataBuffer = null;
             int WriteLength = 0;
-            int ProgramSize = WM_USER;
+            int ProgramSize = 1024;
             int ProgramSizeBackup = ProgramSize;
             bool ProgramSuccess = false;
             const Int32 C_SDLProgram_Retry = 3;
@@ -530,7 +530,7 @@ namespace AldeZo
                 Mform.Label2SetText("Processing DBL...", groupNum);
                 OpenMultiImageType CurrentImage;
                 CurrentImage = OpenMultiImageType.DBL;
-                if (ProgramImage2(ImageFolder, "dbl.mbn", CurrentImage, WM_USER))
+                if (ProgramImage2(ImageFolder, "dbl.mbn", CurrentImage, 1024))
                 {
                     Mform.Label2SetText("DBL Success!", groupNum);
                 }
@@ -557,7 +557,7 @@ namespace AldeZo
                 Mform.Label2SetText("Processing FSBL...", groupNum);
                 OpenMultiImageType CurrentImage;
                 CurrentImage = OpenMultiImageType.FSBL;
-                if (ProgramImage2(ImageFolder, "fsbl.mbn", CurrentImage, WM_USER))                 
+                if (ProgramImage2(ImageFolder, "fsbl.mbn", CurrentImage, 1024))                 
                 {
                     Mform.Label2SetText("FSBL Success!", groupNum);                 
                 }
@@ -582,7 +582,7 @@ namespace AldeZo
                 Mform.Label2SetText("Processing OSBL...", groupNum);
                 OpenMultiImageType CurrentImage;
                 CurrentImage = OpenMultiImageType.OSBL;
-                if (ProgramImage2(ImageFolder, "osbl.mbn", CurrentImage, WM_USER))
+                if (ProgramImage2(ImageFolder, "osbl.mbn", CurrentImage, 1024))
                 {
                     Mform.Label2SetText("OSBL Success!", groupNum);
                 }
@@ -607,7 +607,7 @@ namespace AldeZo
                 Mform.Label2SetText("Processing AMSS...", groupNum);
                 OpenMultiImageType CurrentImage;
                 CurrentImage = OpenMultiImageType.AMSS_MODEM;
-                if (ProgramImage2(ImageFolder, "amss.mbn", CurrentImage, WM_USER))
+                if (ProgramImage2(ImageFolder, "amss.mbn", CurrentImage, 1024))
                 {
                     Mform.Label2SetText("AMSS Success!", groupNum);
                  
@@ -633,7 +633,7 @@ namespace AldeZo
                 Mform.Label2SetText("Processing APPSBOOT...", groupNum);
                 OpenMultiImageType CurrentImage;
                 CurrentImage = OpenMultiImageType.APPSBOOT;
-                if (ProgramImage2(ImageFolder, "appsboot.mbn", CurrentImage, WM_USER))
+                if (ProgramImage2(ImageFolder, "appsboot.mbn", CurrentImage, 1024))
                 {
                     Mform.Label2SetText("APPSBOOT Success!", groupNum);                  
                 }
@@ -660,7 +660,7 @@ namespace AldeZo
                 OpenMultiImageType CurrentImage;
                 CurrentImage = OpenMultiImageType.DSP1;
 
-                if (ProgramImage2(ImageFolder, "dsp1.mbn", CurrentImage, WM_USER))
+                if (ProgramImage2(ImageFolder, "dsp1.mbn", CurrentImage, 1024))
                 {
                     Mform.Label2SetText("DSP1 Success!", groupNum);
                 }
@@ -707,7 +707,7 @@ namespace AldeZo
                 Mform.Label2SetText("Processing DBL...", groupNum);
                 OpenMultiImageType CurrentImage;
                 CurrentImage = OpenMultiImageType.DBL;
-                if (ProgramImage2(ImageFolder, "dbl.mbn", CurrentImage, WM_USER))
+                if (ProgramImage2(ImageFolder, "dbl.mbn", CurrentImage, 1024))
                 {
                     Mform.Label2SetText("DBL Success!", groupNum);
 
@@ -743,7 +743,7 @@ namespace AldeZo
                 Mform.Label2SetText("Processing FSBL...", groupNum);
                 OpenMultiImageType CurrentImage;
                 CurrentImage = OpenMultiImageType.FSBL;
-                if (ProgramImage2(ImageFolder, "fsbl.mbn", CurrentImage, WM_USER))      
+                if (ProgramImage2(ImageFolder, "fsbl.mbn", CurrentImage, 1024))      
                 {
                     Mform.Label2SetText("FSBL Success!", groupNum);
 
@@ -776,7 +776,7 @@ namespace AldeZo
                 Mform.Label2SetText("Processing OSBL...", groupNum);
                 OpenMultiImageType CurrentImage;
                 CurrentImage = OpenMultiImageType.OSBL;
-                if (ProgramImage2(ImageFolder, "osbl.mbn", CurrentImage, WM_USER))
+                if (ProgramImage2(ImageFolder, "osbl.mbn", CurrentImage, 1024))
                 {
                     Mform.Label2SetText("OSBL Success!", groupNum);
 
@@ -816,7 +816,7 @@ namespace AldeZo
                     // cleared only on success, so after a failure it stays true.
                     EUU_Mode.EUU_pb_AMSS_NowBurning_AMSS = true;
                 }
-                if (ProgramImage2(ImageFolder, "amss.mbn", CurrentImage, WM_USER))
+                if (ProgramImage2(ImageFolder, "amss.mbn", CurrentImage, 1024))
                 {
                     Mform.Label2SetText("AMSS Success!", groupNum);
 
@@ -847,7 +847,7 @@ namespace AldeZo
                 OpenMultiImageType CurrentImage;
                 CurrentImage = OpenMultiImageType.APPSBOOT;
 
-                if (ProgramImage2(ImageFolder, "appsboot.mbn", CurrentImage, WM_USER))
+                if (ProgramImage2(ImageFolder, "appsboot.mbn", CurrentImage, 1024))
                 {
                     Mform.Label2SetText("APPSBOOT Success!", groupNum);
                     if (EUU_Mode.EUU_Flag_Enable)
@@ -886,7 +886,7 @@ namespace AldeZo
                 }
 
 
-                if (ProgramImage2(ImageFolder, "dsp1.mbn", CurrentImage, WM_USER))
+                if (ProgramImage2(ImageFolder, "dsp1.mbn", CurrentImage, 1024))
                 {
                     Mform.Label2SetText("DSP1 Success!", groupNum);
                     if (EUU_Mode.EUU_Flag_Enable)

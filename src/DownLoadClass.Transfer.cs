@@ -24,7 +24,6 @@ namespace AldeZo
             int packetsCRC = 0;
             byte[] PartitionImage;
             bool DownloadStatus = false;
-            int val = WM_USER;
             try
             {
                 // The loop runs until some state sets SDLP_EXIT. Clearing SDL_Transfer_enable from
@@ -407,9 +406,9 @@ namespace AldeZo
                     {
                         DeviceRamStartAddress = 0;
                         // The two data bytes form the top half of the 32-bit address. For example,
-                        // bytes 0x12 and 0x34 give 0x1234 in the upper 16 bits, assuming the first
-                        // shift constant is 24. The low 16 bits stay zero.
-                        DeviceRamStartAddress = (uint)((UInt32)IntelHex.Data[0] << DBT_CONFIGCHANGED);
+                        // bytes 0x12 and 0x34 give 0x1234 in the upper 16 bits. The low 16 bits stay
+                        // zero.
+                        DeviceRamStartAddress = (uint)IntelHex.Data[0] << 24;
                         DeviceRamStartAddress += (uint)(IntelHex.Data[1] << 16);
                         GoStartAddress = DeviceRamStartAddress;
                         GetStartAddressOk = true;
@@ -569,9 +568,7 @@ namespace AldeZo
 
             pkt.start_building_packet();
             pkt.add_byte_to_packet(0x05);
-            // The shift constant must equal 24 to move the top byte into the low 8 bits. The other
-            // bytes use 16, 8 and 0.
-            pkt.add_byte_to_packet((byte)((Startaddress & 0xFF000000) >> DBT_CONFIGCHANGED));
+            pkt.add_byte_to_packet((byte)((Startaddress & 0xFF000000) >> 24));
             pkt.add_byte_to_packet((byte)((Startaddress & 0x00FF0000) >> 0x10));
             pkt.add_byte_to_packet((byte)((Startaddress & 0x0000FF00) >> 0x8));
             pkt.add_byte_to_packet((byte)(Startaddress & 0x000000FF));
@@ -618,7 +615,7 @@ namespace AldeZo
 
             pkt.start_building_packet();
             pkt.add_byte_to_packet(0x0F);
-            pkt.add_byte_to_packet((byte)((Startaddress & 0xFF000000) >> DBT_CONFIGCHANGED));
+            pkt.add_byte_to_packet((byte)((Startaddress & 0xFF000000) >> 24));
             pkt.add_byte_to_packet((byte)((Startaddress & 0x00FF0000) >> 0x10));
             pkt.add_byte_to_packet((byte)((Startaddress & 0x0000FF00) >> 0x8));
             pkt.add_byte_to_packet((byte)(Startaddress & 0x000000FF));
@@ -659,7 +656,7 @@ namespace AldeZo
         {
             DeviceResponse DevcieResponse;
             int AckTimeout = 0;
-            ushort MaxClipLength = WM_USER;
+            ushort MaxClipLength = 1024;
             long TotalLength = 0;
             ushort ClipLength = 0;
             int IntervalCounter = 0;
@@ -792,7 +789,7 @@ namespace AldeZo
                         case DeviceResponse.TRANS:
                             ClipLength = MaxClipLength;
                             // The last clip is cut to the bytes left. For example, 2500 bytes with
-                            // a 1024 clip gives 1024, 1024, 452, if MaxClipLength is 1024.
+                            // a 1024 clip gives 1024, 1024, 452.
                             if (HEXFILE_DATA_COUNT - TotalLength < MaxClipLength)
                             {
                                 ClipLength = (ushort)(HEXFILE_DATA_COUNT - TotalLength);
@@ -825,7 +822,7 @@ namespace AldeZo
         /// </summary>
         public void ReceviceComportResponse()
         {
-            byte[] RevBuffer = new byte[WM_USER];
+            byte[] RevBuffer = new byte[1024];
             pkt_buffer TxBuffer = new pkt_buffer(1040);
             int iAckFail = 0;
             while (HexReceive_enable)
