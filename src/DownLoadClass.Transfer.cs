@@ -82,7 +82,7 @@ namespace AldeZo
                                 // ms, so about 1000 misses (roughly 2 s plus overhead) send the
                                 // hello again instead of giving up. This state has no exit of its
                                 // own.
-                                if (StreamingDLResponse_CurrentState == 2)
+                                if (StreamingDLResponse_CurrentState == (byte)StreamingDLResponse.STREAMING_DLOAD_INFO_CMD)
                                 {
                                     SDLState = SDLProgram_status.SDLP_CLOSE;
                                 }
@@ -125,11 +125,11 @@ namespace AldeZo
                                 // Reply 22 leads to SDLP_FINISH, and reply 13 leads to the
                                 // security mode request. Any other value counts toward the
                                 // 10000-poll timeout, about 20 s.
-                                if (StreamingDLResponse_CurrentState == 22)
+                                if (StreamingDLResponse_CurrentState == (byte)StreamingDLResponse.STREAMING_DLOAD_CLOSE_ACK_CMD)
                                 {
                                     SDLState = SDLProgram_status.SDLP_FINISH;
                                 }
-                                if (StreamingDLResponse_CurrentState == 13)
+                                if (StreamingDLResponse_CurrentState == (byte)StreamingDLResponse.STREAMING_DLOAD_SECURITY_MODE_CMD)
                                 {
                                     SDLState = SDLProgram_status.SDLP_SECURITY_MODE;
                                 }
@@ -172,7 +172,7 @@ namespace AldeZo
                             {
                                 // Reply 24 accepts the security mode. The exchange then sends the
                                 // partition table, with about 2 s to wait.
-                                if (StreamingDLResponse_CurrentState == 24)
+                                if (StreamingDLResponse_CurrentState == (byte)StreamingDLResponse.STREAMING_DLOAD_DETECT_CMD)
                                 {
                                     SDLState = SDLProgram_status.SDLP_PARTITION_TABLE;
                                 }
@@ -230,12 +230,12 @@ namespace AldeZo
                                 // the tables match and the method returns false. Reply 35 is the
                                 // listener's own code for status 1, a different table, and it is
                                 // the only path that returns true.
-                                if (StreamingDLResponse_CurrentState == 26)
+                                if (StreamingDLResponse_CurrentState == (byte)StreamingDLResponse.STREAMING_DLOAD_MULTI_IMAGE_QUERY_CMD)
                                 {
                                     DownloadStatus = false;
                                     SDLState = SDLProgram_status.SDLP_EXIT;
                                 }
-                                else if (StreamingDLResponse_CurrentState == 35)
+                                else if (StreamingDLResponse_CurrentState == (byte)StreamingDLResponse.STREAMING_DLOAD_OVERRIDE_PARTITION_QUERY_CMD)
                                 {
                                     Mform.Label2SetText(" [Info] : Partition table is Different!! ", groupNum);
                                     DownloadStatus = true;
@@ -284,7 +284,7 @@ namespace AldeZo
                                 // After reply 30 the reset is written with no try block. A write
                                 // failure here goes to the outer catch, and the method returns the
                                 // current DownloadStatus.
-                                if (StreamingDLResponse_CurrentState == 30)
+                                if (StreamingDLResponse_CurrentState == SDLCMD_BackupQcn_Rsp)
                                 {
                                     StreamingDL_ResetPacket(ref TxPacket);
                                     serialPort1.Write(TxPacket.buf, 0, TxPacket.length + 1);
@@ -310,7 +310,7 @@ namespace AldeZo
                                 // Reply 12 confirms the reset. Clearing SDL_Receice_enable stops
                                 // the streaming listener loop, and once HexReceive_enable is also
                                 // false, Recevice_packet stops reading.
-                                if (StreamingDLResponse_CurrentState == 12)
+                                if (StreamingDLResponse_CurrentState == SDLCMD_Reset_Ack)
                                 {
                                     SDL_Receice_enable = false;
                                     SDLState = SDLProgram_status.SDLP_EXIT;
@@ -357,7 +357,7 @@ namespace AldeZo
         public void StreamingDL_BackupQcnPacket(ref pkt_buffer pkt)
         {
             pkt.start_building_packet();
-            pkt.add_byte_to_packet(0x1D);
+            pkt.add_byte_to_packet(SDLCMD_BackupQcn);
             pkt.finish_building_packet();
         }
 
@@ -530,7 +530,7 @@ namespace AldeZo
                                         hdlc_status = HDLC_state.HDLC_HUNT_FOR_FLAG;
                                         break;
                                     }
-                                    val = val ^ 0x20;
+                                    val = val ^ ASYNC_HDLC_ESC_MASK;
                                 }
                                 // The check allows index MaxPacketSize itself, so buf must hold at
                                 // least MaxPacketSize + 1 bytes.
@@ -567,7 +567,7 @@ namespace AldeZo
             pkt_buffer pkt = new pkt_buffer(20);
 
             pkt.start_building_packet();
-            pkt.add_byte_to_packet(0x05);
+            pkt.add_byte_to_packet(CMD_GO);
             pkt.add_byte_to_packet((byte)((Startaddress & 0xFF000000) >> 24));
             pkt.add_byte_to_packet((byte)((Startaddress & 0x00FF0000) >> 0x10));
             pkt.add_byte_to_packet((byte)((Startaddress & 0x0000FF00) >> 0x8));
@@ -614,7 +614,7 @@ namespace AldeZo
             pkt_buffer pkt = new pkt_buffer(MaxPacketSize);
 
             pkt.start_building_packet();
-            pkt.add_byte_to_packet(0x0F);
+            pkt.add_byte_to_packet(CMD_WRITE_32BIT);
             pkt.add_byte_to_packet((byte)((Startaddress & 0xFF000000) >> 24));
             pkt.add_byte_to_packet((byte)((Startaddress & 0x00FF0000) >> 0x10));
             pkt.add_byte_to_packet((byte)((Startaddress & 0x0000FF00) >> 0x8));
@@ -840,10 +840,10 @@ namespace AldeZo
                 TxBuffer.start_building_packet();
 
                 Recevice_packet(ref RevBuffer);
-                switch ((byte)RevBuffer[0])
+                switch (RevBuffer[0])
                 {
                     #region CMD_ACK
-                    case 2:
+                    case CMD_ACK:
                         {
                             if (!Ack_Response)
                             {
@@ -906,27 +906,27 @@ namespace AldeZo
                 RevLength = Recevice_packet(ref RevBuffer);
                 if (RevLength > 0)
                 {
-                    switch ((byte)RevBuffer[0])
+                    switch (RevBuffer[0])
                     {
-                        case 9:
+                        case SDLCMD_Nop:
                             break;
-                        case 10:
+                        case SDLCMD_Nop_Response:
                             break;
-                        case 11:
+                        case SDLCMD_Reset:
                             break;
-                        case 15:
+                        case SDLCMD_Unlock:
                             break;
-                        case 23:
+                        case SDLCMD_Security_Mode:
                             break;
-                        case 25:
+                        case SDLCMD_Partition_Table:
                             break;
-                        case 27:
+                        case SDLCMD_Open_Multi_Image:
                             break;
-                        case 29:
+                        case SDLCMD_BackupQcn:
                             break;
-                        case 31:
+                        case SDLCMD_RestoreQcn:
                             break;
-                        case 13:
+                        case SDLCMD_Error:
                             iAckFail = 0;
                             // The 32-bit value is little-endian in bytes 1 to 4. For example, 0x10
                             // 0x00 0x00 0x00 gives 16.
@@ -934,43 +934,43 @@ namespace AldeZo
                             iAckFail = (iAckFail << 8) + RevBuffer[3];
                             iAckFail = (iAckFail << 8) + RevBuffer[2];
                             iAckFail = (iAckFail << 8) + RevBuffer[1];
-                            StreamingDLResponse_CurrentState = 13;
+                            StreamingDLResponse_CurrentState = SDLCMD_Error;
                             break;
-                        case 14:
-                            StreamingDLResponse_CurrentState = 14;
+                        case SDLCMD_Log:
+                            StreamingDLResponse_CurrentState = SDLCMD_Log;
                             break;
-                        case 22:
-                            StreamingDLResponse_CurrentState = 22;
+                        case SDLCMD_Closed:
+                            StreamingDLResponse_CurrentState = SDLCMD_Closed;
                             break;
-                        case 28:
+                        case SDLCMD_Opened_Multi_Image:
                             if (RevBuffer[1] == 0)
                             {
-                                StreamingDLResponse_CurrentState = 28;
+                                StreamingDLResponse_CurrentState = SDLCMD_Opened_Multi_Image;
                             }
                             break;
-                        case 24:
-                            StreamingDLResponse_CurrentState = 24;
+                        case SDLCMD_Security_Mode_Received:
+                            StreamingDLResponse_CurrentState = SDLCMD_Security_Mode_Received;
                             break;
-                        case 26:
+                        case SDLCMD_Partition_Table_Received:
                             // Status 0 becomes state 26, meaning the tables match. Status 1
                             // becomes the local code 35 and sets the override for the next table
                             // send. Any other status only shows its code and leaves the state
                             // unchanged.
                             if (RevBuffer[1] == 0)
                             {
-                                StreamingDLResponse_CurrentState = 26;
+                                StreamingDLResponse_CurrentState = SDLCMD_Partition_Table_Received;
                             }
                             else if (RevBuffer[1] == 1)//Target Partition different than what is on the device , QPST can overriteparition table.override the content
                             {
                                 Partition_override = true;
-                                StreamingDLResponse_CurrentState = 35;
+                                StreamingDLResponse_CurrentState = (byte)StreamingDLResponse.STREAMING_DLOAD_OVERRIDE_PARTITION_QUERY_CMD;
                             }
                             else
                             {
                                 Mform.Label2SetText("SDLCMD_Partition_Table_Receive State Code=" + RevBuffer[1].ToString(), groupNum);
                             }
                             break;
-                        case 8:
+                        case SDLCMD_Block_Written:
                             iAckFail = 0;
                             iAckFail = RevBuffer[4];
                             iAckFail = (iAckFail << 8) + RevBuffer[3];
@@ -1058,22 +1058,22 @@ namespace AldeZo
                             }
                             // SDL_CheckOverWrite is reset on every write address reply.
                             SDL_CheckOverWrite = 0;
-                            StreamingDLResponse_CurrentState = 8;
+                            StreamingDLResponse_CurrentState = SDLCMD_Block_Written;
                             break;
-                        case 2:
-                            StreamingDLResponse_CurrentState = 2;
+                        case SDLCMD_Hello_Response:
+                            StreamingDLResponse_CurrentState = SDLCMD_Hello_Response;
                             break;
-                        case 12:
-                            StreamingDLResponse_CurrentState = 12;
+                        case SDLCMD_Reset_Ack:
+                            StreamingDLResponse_CurrentState = SDLCMD_Reset_Ack;
                             break;
-                        case 16:
-                            StreamingDLResponse_CurrentState = 16;
+                        case SDLCMD_Unlocked:
+                            StreamingDLResponse_CurrentState = SDLCMD_Unlocked;
                             break;
-                        case 30:
-                            StreamingDLResponse_CurrentState = 30;
+                        case SDLCMD_BackupQcn_Rsp:
+                            StreamingDLResponse_CurrentState = SDLCMD_BackupQcn_Rsp;
                             break;
-                        case 32:
-                            StreamingDLResponse_CurrentState = 32;
+                        case SDLCMD_RestoreQcn_Rsp:
+                            StreamingDLResponse_CurrentState = SDLCMD_RestoreQcn_Rsp;
                             break;
                         default:
                             break;
@@ -1151,7 +1151,7 @@ namespace AldeZo
             {
                 HelloMsg[i] = (byte)(HelloID[i] & 0xFF);
             }
-            pkt.add_byte_to_packet(0x01);   //hello request
+            pkt.add_byte_to_packet(SDLCMD_Hello);
             for (int i = 0; i < HelloMsg.Length; i++)
             {
                 pkt.add_byte_to_packet(HelloMsg[i]);
@@ -1165,21 +1165,21 @@ namespace AldeZo
         public void StreamingDL_ResetPacket(ref pkt_buffer pkt)
         {
             pkt.start_building_packet();
-            pkt.add_byte_to_packet(0x0B);
+            pkt.add_byte_to_packet(SDLCMD_Reset);
             pkt.finish_building_packet();
         }
 
         public void StreamingDL_ClosePacket(ref pkt_buffer pkt)
         {
             pkt.start_building_packet();
-            pkt.add_byte_to_packet(0x15);
+            pkt.add_byte_to_packet(SDLCMD_Close);
             pkt.finish_building_packet();
         }
 
         public void StreamingDL_SecurityModePacket(ref pkt_buffer pkt)
         {
             pkt.start_building_packet();
-            pkt.add_byte_to_packet(0x17);
+            pkt.add_byte_to_packet(SDLCMD_Security_Mode);
             pkt.add_byte_to_packet(0x01);
             pkt.finish_building_packet();
         }
@@ -1187,7 +1187,7 @@ namespace AldeZo
         public void StreamingDL_PartitionTablePacket(ref byte[] sourceData, ref pkt_buffer pkt, bool Override)
         {
             pkt.start_building_packet();
-            pkt.add_byte_to_packet(0x19);
+            pkt.add_byte_to_packet(SDLCMD_Partition_Table);
             if (Override)
             {
                 pkt.add_byte_to_packet(0x01);   //强制更新分区表
@@ -1208,7 +1208,7 @@ namespace AldeZo
         public void StreamingDL_OpenMultiImagePacket(OpenMultiImageType Image, ref pkt_buffer pkt)
         {
             pkt.start_building_packet();
-            pkt.add_byte_to_packet(0x1B);
+            pkt.add_byte_to_packet(SDLCMD_Open_Multi_Image);
             // The image type enum value is sent as one byte, so its values must fit in 0 to 255.
             pkt.add_byte_to_packet((byte)Image);
             pkt.finish_building_packet();
