@@ -49,7 +49,7 @@ namespace AldeZo
 				{
 					// A log that cannot be created is only reported. DlcWriter then keeps whatever
 					// value it had before.
-					MessageBox.Show(ex.Message.ToString());
+					MessageBox.Show(ex.Message);
 				}
 			}
 			else
@@ -132,7 +132,7 @@ namespace AldeZo
 							}
 							catch (Exception ex)
 							{
-								MessageBox.Show(ex.Message.ToString());
+								MessageBox.Show(ex.Message);
 							}
 						}
 						Debug_log.Log("[Info] : Port for Backup is : COM" + GetThisDev_QcnPort, DlcWriter);

@@ -319,7 +319,7 @@ namespace AldeZo
             {
                 // Errors here are shown to the operator in a box instead of going to the debug
                 // log.
-                MessageBox.Show(e.Message.ToString());
+                MessageBox.Show(e.Message);
             }
         }
         try

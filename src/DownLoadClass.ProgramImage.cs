@@ -164,7 +164,7 @@ namespace AldeZo
                                         // Clears the last response before the write so that a
                                         // reply left over from an earlier step is not taken as
                                         // the answer to this hello, and a quick reply is kept.
-                                        StreamingDLResponse_CurrentState = (byte)0;
+                                        StreamingDLResponse_CurrentState = 0;
                                         serialPort1.Write(pkt.buf, 0, pkt.length + 1);
 
                                         _sdlpStatus = SDLProgram_status.SDLP_HELLO_RSP;
@@ -173,7 +173,7 @@ namespace AldeZo
                                     }
                                     catch (System.Exception e)
                                     {
-                                        MessageBox.Show(e.Message.ToString());
+                                        MessageBox.Show(e.Message);
                                         _sdlpStatus = SDLProgram_status.SDLP_EXIT;
                                     }
 
@@ -213,7 +213,7 @@ namespace AldeZo
                                     }
                                     catch (Exception e)
                                     {
-                                        MessageBox.Show(e.Message.ToString());
+                                        MessageBox.Show(e.Message);
                                         _sdlpStatus = SDLProgram_status.SDLP_EXIT;
                                     }
                                     break;
@@ -259,7 +259,7 @@ namespace AldeZo
                                         }
                                         catch (System.Exception e)
                                         {
-                                            System.Windows.Forms.MessageBox.Show(e.Message.ToString());
+                                            System.Windows.Forms.MessageBox.Show(e.Message);
                                             _sdlpStatus = SDLProgram_status.SDLP_EXIT;
                                         }
                                         break;
@@ -307,7 +307,7 @@ namespace AldeZo
                                             }
                                             catch (System.Exception e)
                                             {
-                                                MessageBox.Show(e.Message.ToString());
+                                                MessageBox.Show(e.Message);
                                                 _sdlpStatus = SDLProgram_status.SDLP_EXIT;
                                             }
                                         }
@@ -359,7 +359,7 @@ namespace AldeZo
                                         }
                                         catch (System.Exception e)
                                         {
-                                            MessageBox.Show(e.Message.ToString());
+                                            MessageBox.Show(e.Message);
                                             _sdlpStatus = SDLProgram_status.SDLP_EXIT;
                                         }
 
@@ -433,7 +433,7 @@ namespace AldeZo
                                                 SdlpTryTimes = 0;
                                                 // Clears the response so that the next reply is not
                                                 // confused with a previous one.
-                                                StreamingDLResponse_CurrentState = (byte)0;
+                                                StreamingDLResponse_CurrentState = 0;
                                                 System.Threading.Thread.Sleep(1);
                                                 WriteLength += dataBuffer.Length;
                                                 CurrectSDLWriteAddress = 0;
@@ -444,7 +444,7 @@ namespace AldeZo
                                             }
                                             catch (System.Exception e)
                                             {
-                                                MessageBox.Show(e.Message.ToString());
+                                                MessageBox.Show(e.Message);
                                                 _sdlpStatus = SDLProgram_status.SDLP_EXIT;
                                             }
                                         }
@@ -499,7 +499,7 @@ namespace AldeZo
                     {
                         if (br != null)
                         {
-                            ((IDisposable)br).Dispose();
+                            br.Dispose();
                         }
                     }
                     BileFileStream.Close();
@@ -1004,7 +1004,7 @@ namespace AldeZo
             }
             catch (System.Exception e)
             {
-                System.Windows.Forms.MessageBox.Show(e.Message.ToString());
+                System.Windows.Forms.MessageBox.Show(e.Message);
             }
         }
         #endregion PartitionTable  SDCAAPZ

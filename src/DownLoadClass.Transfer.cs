@@ -69,7 +69,7 @@ namespace AldeZo
                                 }
                                 catch (Exception msg)
                                 {
-                                    System.Windows.Forms.MessageBox.Show(msg.Message.ToString());
+                                    System.Windows.Forms.MessageBox.Show(msg.Message);
                                     SDLState = SDLProgram_status.SDLP_EXIT;
                                 }
                                 break;
@@ -113,7 +113,7 @@ namespace AldeZo
                                 }
                                 catch (Exception msg)
                                 {
-                                    System.Windows.Forms.MessageBox.Show(msg.Message.ToString());
+                                    System.Windows.Forms.MessageBox.Show(msg.Message);
                                     SDLState = SDLProgram_status.SDLP_EXIT;
                                 }
                                 break;
@@ -161,7 +161,7 @@ namespace AldeZo
                                 }
                                 catch (Exception msg)
                                 {
-                                    System.Windows.Forms.MessageBox.Show(msg.Message.ToString());
+                                    System.Windows.Forms.MessageBox.Show(msg.Message);
                                     SDLState = SDLProgram_status.SDLP_EXIT;
                                 }
                                 break;
@@ -211,7 +211,7 @@ namespace AldeZo
                                     }
                                     catch (Exception msg)
                                     {
-                                        System.Windows.Forms.MessageBox.Show(msg.Message.ToString());
+                                        System.Windows.Forms.MessageBox.Show(msg.Message);
                                         SDLState = SDLProgram_status.SDLP_EXIT;
                                     }
                                 }
@@ -272,7 +272,7 @@ namespace AldeZo
                                 }
                                 catch (Exception msg)
                                 {
-                                    System.Windows.Forms.MessageBox.Show(msg.Message.ToString());
+                                    System.Windows.Forms.MessageBox.Show(msg.Message);
                                     SDLState = SDLProgram_status.SDLP_EXIT;
                                 }
                                 break;
@@ -424,7 +424,7 @@ namespace AldeZo
             }
             catch (Exception msg)
             {
-                MessageBox.Show(msg.Message.ToString());
+                MessageBox.Show(msg.Message);
                 if (sr != null)
                 {
                     sr.Close();
@@ -455,7 +455,7 @@ namespace AldeZo
                 {
                     try
                     {
-                        val = (int)serialPort1.ReadByte();
+                        val = serialPort1.ReadByte();
                     }
                     catch (System.IO.IOException)
                     {
@@ -518,7 +518,7 @@ namespace AldeZo
                                     // the first read does.
                                     try
                                     {
-                                        val = (int)serialPort1.ReadByte();
+                                        val = serialPort1.ReadByte();
                                     }
                                     catch (Exception)
                                     {
@@ -632,7 +632,7 @@ namespace AldeZo
             }
             catch (Exception e)
             {
-                MessageBox.Show(e.Message.ToString());
+                MessageBox.Show(e.Message);
             }
             try
             {
@@ -640,7 +640,7 @@ namespace AldeZo
             }
             catch (Exception e)
             {
-                MessageBox.Show(e.Message.ToString());
+                MessageBox.Show(e.Message);
             }
         }
         #endregion
@@ -998,14 +998,14 @@ namespace AldeZo
                                         // stages plus the current stage's share scaled by its
                                         // progress. For example, with a total of 100, a share of
                                         // 0.4 and half the image written, TmpProgress is 20.
-                                        Progress = (double)iAckFail / (double)EUU_Mode.EUU_pb_AMSS_TotalImgSize;
-                                        TmpProgress = (int)((double)EUU_Mode.EUU_pb_TotalScore_AMSS * (double)EUU_Mode.EUU_pb_AMSS_AMSS * Progress);
+                                        Progress = (double)iAckFail / EUU_Mode.EUU_pb_AMSS_TotalImgSize;
+                                        TmpProgress = (int)(EUU_Mode.EUU_pb_TotalScore_AMSS * EUU_Mode.EUU_pb_AMSS_AMSS * Progress);
                                         EUU_Mode.EUU_IMa_ScoreOf_AMSS =
-                                            (int)((double)EUU_Mode.EUU_pb_TotalScore_AMSS * (double)EUU_Mode.EUU_pb_AMSS_HEX_Before) +
-                                            (int)((double)EUU_Mode.EUU_pb_TotalScore_AMSS * (double)EUU_Mode.EUU_pb_AMSS_HEX_Finish) +
-                                            (int)((double)EUU_Mode.EUU_pb_TotalScore_AMSS * (double)EUU_Mode.EUU_pb_AMSS_DBL) +
-                                            (int)((double)EUU_Mode.EUU_pb_TotalScore_AMSS * (double)EUU_Mode.EUU_pb_AMSS_FSBL) +
-                                            (int)((double)EUU_Mode.EUU_pb_TotalScore_AMSS * (double)EUU_Mode.EUU_pb_AMSS_OSBL) +
+                                            (int)(EUU_Mode.EUU_pb_TotalScore_AMSS * EUU_Mode.EUU_pb_AMSS_HEX_Before) +
+                                            (int)(EUU_Mode.EUU_pb_TotalScore_AMSS * EUU_Mode.EUU_pb_AMSS_HEX_Finish) +
+                                            (int)(EUU_Mode.EUU_pb_TotalScore_AMSS * EUU_Mode.EUU_pb_AMSS_DBL) +
+                                            (int)(EUU_Mode.EUU_pb_TotalScore_AMSS * EUU_Mode.EUU_pb_AMSS_FSBL) +
+                                            (int)(EUU_Mode.EUU_pb_TotalScore_AMSS * EUU_Mode.EUU_pb_AMSS_OSBL) +
                                             TmpProgress;
                                         EUU_Mode.EUU_IMa_TotalScore =
                                             EUU_Mode.EUU_IMa_ScoreOf_Backup +
@@ -1028,16 +1028,16 @@ namespace AldeZo
                                         int TmpProgress;
 
 
-                                        Progress = (double)iAckFail / (double)EUU_Mode.EUU_pb_AMSS_TotalImgSize;
-                                        TmpProgress = (int)((double)EUU_Mode.EUU_pb_TotalScore_AMSS * (double)EUU_Mode.EUU_pb_AMSS_DSP1 * Progress);
+                                        Progress = (double)iAckFail / EUU_Mode.EUU_pb_AMSS_TotalImgSize;
+                                        TmpProgress = (int)(EUU_Mode.EUU_pb_TotalScore_AMSS * EUU_Mode.EUU_pb_AMSS_DSP1 * Progress);
                                         EUU_Mode.EUU_IMa_ScoreOf_AMSS =
-                                            (int)((double)EUU_Mode.EUU_pb_TotalScore_AMSS * (double)EUU_Mode.EUU_pb_AMSS_HEX_Before) +
-                                            (int)((double)EUU_Mode.EUU_pb_TotalScore_AMSS * (double)EUU_Mode.EUU_pb_AMSS_HEX_Finish) +
-                                            (int)((double)EUU_Mode.EUU_pb_TotalScore_AMSS * (double)EUU_Mode.EUU_pb_AMSS_DBL) +
-                                            (int)((double)EUU_Mode.EUU_pb_TotalScore_AMSS * (double)EUU_Mode.EUU_pb_AMSS_FSBL) +
-                                            (int)((double)EUU_Mode.EUU_pb_TotalScore_AMSS * (double)EUU_Mode.EUU_pb_AMSS_OSBL) +
-                                            (int)((double)EUU_Mode.EUU_pb_TotalScore_AMSS * (double)EUU_Mode.EUU_pb_AMSS_AMSS) +
-                                            (int)((double)EUU_Mode.EUU_pb_TotalScore_AMSS * (double)EUU_Mode.EUU_pb_AMSS_APPSBOOT) +
+                                            (int)(EUU_Mode.EUU_pb_TotalScore_AMSS * EUU_Mode.EUU_pb_AMSS_HEX_Before) +
+                                            (int)(EUU_Mode.EUU_pb_TotalScore_AMSS * EUU_Mode.EUU_pb_AMSS_HEX_Finish) +
+                                            (int)(EUU_Mode.EUU_pb_TotalScore_AMSS * EUU_Mode.EUU_pb_AMSS_DBL) +
+                                            (int)(EUU_Mode.EUU_pb_TotalScore_AMSS * EUU_Mode.EUU_pb_AMSS_FSBL) +
+                                            (int)(EUU_Mode.EUU_pb_TotalScore_AMSS * EUU_Mode.EUU_pb_AMSS_OSBL) +
+                                            (int)(EUU_Mode.EUU_pb_TotalScore_AMSS * EUU_Mode.EUU_pb_AMSS_AMSS) +
+                                            (int)(EUU_Mode.EUU_pb_TotalScore_AMSS * EUU_Mode.EUU_pb_AMSS_APPSBOOT) +
                                             TmpProgress;
                                         EUU_Mode.EUU_IMa_TotalScore =
                                             EUU_Mode.EUU_IMa_ScoreOf_Backup +
@@ -1053,7 +1053,7 @@ namespace AldeZo
                             }
                             else
                             {
-                                Mform.progressBar_UpdataProcess((int)iAckFail, groupNum);
+                                Mform.progressBar_UpdataProcess(iAckFail, groupNum);
                                 Mform.Label3SetText(iAckFail.ToString(), groupNum);
                             }
                             // SDL_CheckOverWrite is reset on every write address reply.

@@ -404,7 +404,7 @@ namespace AldeZo
             }
             else {
                 DLImageFolder = RegImageConfig.GetValue("ImageFolder").ToString();
-                ImageFolder = DLImageFolder.ToString();
+                ImageFolder = DLImageFolder;
             }
 
             for (int LoopCnt = 0; LoopCnt < 8; LoopCnt++) {
@@ -460,7 +460,7 @@ namespace AldeZo
             else {
                 //This section just reads the path of the config registry, and stores into a string var (DLImageFolder)
                 DLImageFolder = RegImageConfig.GetValue("ImageFolder").ToString();//End part of reading the images folder in the registry
-                ImageFolder = DLImageFolder.ToString();
+                ImageFolder = DLImageFolder;
             }
 
             for (int LoopCnt = 0; LoopCnt < 8; LoopCnt++) {
