@@ -1051,10 +1051,9 @@ namespace AldeZo
 																Thread.Sleep(200);
 																using (FileStream input2 = new FileStream(imageDirectory + "\\recovery.img", FileMode.Open, FileAccess.Read))
 																{
-																	byte[] buffer = new byte[input2.Length];
 																	using (BinaryReader binaryReader2 = new BinaryReader(input2))
 																	{
-																		buffer = binaryReader2.ReadBytes((int)binaryReader2.BaseStream.Length);
+																		byte[] buffer = binaryReader2.ReadBytes((int)binaryReader2.BaseStream.Length);
 																		using (FileStream output = new FileStream(imageDirectory + "\\recovery_real.img", FileMode.Create))
 																		{
 																			BinaryWriter binaryWriter = new BinaryWriter(output);
@@ -1333,9 +1332,7 @@ namespace AldeZo
 																			{
 																				Debug_log.Log("[Restore] : Pass EnterIntoOfflineDigital()", DlcWriter);
 																				Mform.Label2SetText("[Info] : Offline-Digital mode ~ Pass!", groupNum);
-																				// This placeholder text is always replaced by one of
-																				// the two branches below before the file check.
-																				string qcnFile = "Ini - No Path and Filename";
+																				string qcnFile;
 																				if (Mform.GetCheckbox_SelectQcnFileManually() || Mform.GetIsDownloadFromAMSS())
 																				{
 																					qcnFile = QcnFile_PathAndName;
@@ -1362,8 +1359,7 @@ namespace AldeZo
 																						// is not reset and the mismatch is only logged.
 																						if (Flg_FTM_Reset_0x64)
 																						{
-																							byte resetResult = 9;
-																							resetResult = QLIB.DIAG_CONTROL_F(myConnectHandle, 2);
+																							byte resetResult = QLIB.DIAG_CONTROL_F(myConnectHandle, 2);
 																							Debug_log.Log("[Restore] : Phone Reset Command was done!   The return value is : " + resetResult, DlcWriter);
 																							Flg_FinalStep_ResetPhone = true;
 																							QLIB.DisconnectServer(myConnectHandle);

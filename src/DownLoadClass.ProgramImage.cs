@@ -23,13 +23,13 @@ namespace AldeZo
 
        public enum OpenMultiImageType : byte
        {
-           AMSS_MODEM = (byte)0x05,// AMSS_MODEM=0x05,
-           APPSBOOT = (byte)0x0A, //APPSBOOT=0x0A,
-           FLASH = (byte)0x0C, //FLASH=0x0C,
-           DSP1 = (byte)0x0D,  //DSP1=0x0D,
-           DBL = (byte)0x0F, //DBL=0x0F,
-           OSBL = (byte)0x10, //OSBL=0x10,
-           FSBL = (byte)0x11 //FSBL=0x11
+           AMSS_MODEM = 0x05,
+           APPSBOOT = 0x0A,
+           FLASH = 0x0C,
+           DSP1 = 0x0D,
+           DBL = 0x0F,
+           OSBL = 0x10,
+           FSBL = 0x11
        };
 
        public enum ErrorResponse : int
@@ -408,7 +408,6 @@ namespace AldeZo
                                     // below 90112 bytes. For example, with 200000 sent and 120000
                                     // confirmed, the gap is 80000, so the next block is sent. With
                                     // 215000 sent, the gap is 95000, so this pass waits 1 ms.
-                                    writeaddress_sub = 0;
                                     writeaddress_sub = Math.Abs(CurrectSDLWriteAddress - WriteAddressResponse);
                                     if (writeaddress_sub < 90112)
                                     {                                        
@@ -436,7 +435,6 @@ namespace AldeZo
                                                 StreamingDLResponse_CurrentState = 0;
                                                 System.Threading.Thread.Sleep(1);
                                                 WriteLength += dataBuffer.Length;
-                                                CurrectSDLWriteAddress = 0;
                                                 // Records how far has been sent, for the
                                                 // flow-control comparison in the next pass.
                                                 CurrectSDLWriteAddress = WriteLength;
@@ -528,9 +526,7 @@ namespace AldeZo
             if ((Mform.returnCheckbox(1) || Flg_Burn_AllImage) & SDL_Transfer_enable)
             {
                 Mform.Label2SetText("Processing DBL...", groupNum);
-                OpenMultiImageType CurrentImage;
-                CurrentImage = OpenMultiImageType.DBL;
-                if (ProgramImage2(ImageFolder, "dbl.mbn", CurrentImage, 1024))
+                if (ProgramImage2(ImageFolder, "dbl.mbn", OpenMultiImageType.DBL, 1024))
                 {
                     Mform.Label2SetText("DBL Success!", groupNum);
                 }
@@ -555,9 +551,7 @@ namespace AldeZo
             if ((Mform.returnCheckbox(2) || Flg_Burn_AllImage) & SDL_Transfer_enable)
             {
                 Mform.Label2SetText("Processing FSBL...", groupNum);
-                OpenMultiImageType CurrentImage;
-                CurrentImage = OpenMultiImageType.FSBL;
-                if (ProgramImage2(ImageFolder, "fsbl.mbn", CurrentImage, 1024))                 
+                if (ProgramImage2(ImageFolder, "fsbl.mbn", OpenMultiImageType.FSBL, 1024))                 
                 {
                     Mform.Label2SetText("FSBL Success!", groupNum);                 
                 }
@@ -580,9 +574,7 @@ namespace AldeZo
             if ((Mform.returnCheckbox(3) || Flg_Burn_AllImage) & SDL_Transfer_enable)
             {
                 Mform.Label2SetText("Processing OSBL...", groupNum);
-                OpenMultiImageType CurrentImage;
-                CurrentImage = OpenMultiImageType.OSBL;
-                if (ProgramImage2(ImageFolder, "osbl.mbn", CurrentImage, 1024))
+                if (ProgramImage2(ImageFolder, "osbl.mbn", OpenMultiImageType.OSBL, 1024))
                 {
                     Mform.Label2SetText("OSBL Success!", groupNum);
                 }
@@ -605,9 +597,7 @@ namespace AldeZo
             if ((Mform.returnCheckbox(4) || Flg_Burn_AllImage) & SDL_Transfer_enable)
             {
                 Mform.Label2SetText("Processing AMSS...", groupNum);
-                OpenMultiImageType CurrentImage;
-                CurrentImage = OpenMultiImageType.AMSS_MODEM;
-                if (ProgramImage2(ImageFolder, "amss.mbn", CurrentImage, 1024))
+                if (ProgramImage2(ImageFolder, "amss.mbn", OpenMultiImageType.AMSS_MODEM, 1024))
                 {
                     Mform.Label2SetText("AMSS Success!", groupNum);
                  
@@ -631,9 +621,7 @@ namespace AldeZo
             if ((Mform.returnCheckbox(5) || Flg_Burn_AllImage) & SDL_Transfer_enable)
             {
                 Mform.Label2SetText("Processing APPSBOOT...", groupNum);
-                OpenMultiImageType CurrentImage;
-                CurrentImage = OpenMultiImageType.APPSBOOT;
-                if (ProgramImage2(ImageFolder, "appsboot.mbn", CurrentImage, 1024))
+                if (ProgramImage2(ImageFolder, "appsboot.mbn", OpenMultiImageType.APPSBOOT, 1024))
                 {
                     Mform.Label2SetText("APPSBOOT Success!", groupNum);                  
                 }
@@ -657,10 +645,8 @@ namespace AldeZo
             if ((Mform.returnCheckbox(7) || Flg_Burn_AllImage) & SDL_Transfer_enable)
             {
                 Mform.Label2SetText("Processing DSP1...", groupNum);
-                OpenMultiImageType CurrentImage;
-                CurrentImage = OpenMultiImageType.DSP1;
 
-                if (ProgramImage2(ImageFolder, "dsp1.mbn", CurrentImage, 1024))
+                if (ProgramImage2(ImageFolder, "dsp1.mbn", OpenMultiImageType.DSP1, 1024))
                 {
                     Mform.Label2SetText("DSP1 Success!", groupNum);
                 }
@@ -705,9 +691,7 @@ namespace AldeZo
             if ((Mform.ReturnFlagValue_FileFlg("dbl") || Flg_Burn_AllImage) & SDL_Transfer_enable)
             {
                 Mform.Label2SetText("Processing DBL...", groupNum);
-                OpenMultiImageType CurrentImage;
-                CurrentImage = OpenMultiImageType.DBL;
-                if (ProgramImage2(ImageFolder, "dbl.mbn", CurrentImage, 1024))
+                if (ProgramImage2(ImageFolder, "dbl.mbn", OpenMultiImageType.DBL, 1024))
                 {
                     Mform.Label2SetText("DBL Success!", groupNum);
 
@@ -741,9 +725,7 @@ namespace AldeZo
             if ((Mform.ReturnFlagValue_FileFlg("fsbl") || Flg_Burn_AllImage) & SDL_Transfer_enable)
             {
                 Mform.Label2SetText("Processing FSBL...", groupNum);
-                OpenMultiImageType CurrentImage;
-                CurrentImage = OpenMultiImageType.FSBL;
-                if (ProgramImage2(ImageFolder, "fsbl.mbn", CurrentImage, 1024))      
+                if (ProgramImage2(ImageFolder, "fsbl.mbn", OpenMultiImageType.FSBL, 1024))      
                 {
                     Mform.Label2SetText("FSBL Success!", groupNum);
 
@@ -774,9 +756,7 @@ namespace AldeZo
             if ((Mform.ReturnFlagValue_FileFlg("osbl") || Flg_Burn_AllImage) & SDL_Transfer_enable)
             {
                 Mform.Label2SetText("Processing OSBL...", groupNum);
-                OpenMultiImageType CurrentImage;
-                CurrentImage = OpenMultiImageType.OSBL;
-                if (ProgramImage2(ImageFolder, "osbl.mbn", CurrentImage, 1024))
+                if (ProgramImage2(ImageFolder, "osbl.mbn", OpenMultiImageType.OSBL, 1024))
                 {
                     Mform.Label2SetText("OSBL Success!", groupNum);
 
@@ -807,8 +787,6 @@ namespace AldeZo
             if ((Mform.ReturnFlagValue_FileFlg("amss") || Flg_Burn_AllImage) & SDL_Transfer_enable)
             {
                 Mform.Label2SetText("Processing AMSS...", groupNum);
-                OpenMultiImageType CurrentImage;
-                CurrentImage = OpenMultiImageType.AMSS_MODEM;
                 //EUU Mode
                 if (EUU_Mode.EUU_Flag_Enable)
                 {
@@ -816,7 +794,7 @@ namespace AldeZo
                     // cleared only on success, so after a failure it stays true.
                     EUU_Mode.EUU_pb_AMSS_NowBurning_AMSS = true;
                 }
-                if (ProgramImage2(ImageFolder, "amss.mbn", CurrentImage, 1024))
+                if (ProgramImage2(ImageFolder, "amss.mbn", OpenMultiImageType.AMSS_MODEM, 1024))
                 {
                     Mform.Label2SetText("AMSS Success!", groupNum);
 
@@ -844,10 +822,8 @@ namespace AldeZo
             if ((Mform.ReturnFlagValue_FileFlg("appsboot") || Flg_Burn_AllImage) & SDL_Transfer_enable)
             {
                 Mform.Label2SetText("Processing APPSBOOT...", groupNum);
-                OpenMultiImageType CurrentImage;
-                CurrentImage = OpenMultiImageType.APPSBOOT;
 
-                if (ProgramImage2(ImageFolder, "appsboot.mbn", CurrentImage, 1024))
+                if (ProgramImage2(ImageFolder, "appsboot.mbn", OpenMultiImageType.APPSBOOT, 1024))
                 {
                     Mform.Label2SetText("APPSBOOT Success!", groupNum);
                     if (EUU_Mode.EUU_Flag_Enable)
@@ -877,8 +853,6 @@ namespace AldeZo
             if ((Mform.ReturnFlagValue_FileFlg("dsp1") || Flg_Burn_AllImage) & SDL_Transfer_enable)
             {
                 Mform.Label2SetText("Processing DSP1...", groupNum);
-                OpenMultiImageType CurrentImage;
-                CurrentImage = OpenMultiImageType.DSP1;
                 if (EUU_Mode.EUU_Flag_Enable)
                 {
                     // The same marker for DSP1, also cleared only on success.
@@ -886,7 +860,7 @@ namespace AldeZo
                 }
 
 
-                if (ProgramImage2(ImageFolder, "dsp1.mbn", CurrentImage, 1024))
+                if (ProgramImage2(ImageFolder, "dsp1.mbn", OpenMultiImageType.DSP1, 1024))
                 {
                     Mform.Label2SetText("DSP1 Success!", groupNum);
                     if (EUU_Mode.EUU_Flag_Enable)

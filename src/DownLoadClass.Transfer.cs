@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.IO.Ports;
-using System.Text;
 using System.Threading;
 using System.Timers;
 using System.Windows.Forms;
@@ -371,16 +370,12 @@ namespace AldeZo
             StreamReader sr = null;
             IntelHexType IntelHex;
             string HexDataTemp;
-            int indexHex, ii;
+            int indexHex;
             bool ret;
             try
             {
                 ImageFolder = Mform.ImageFolder;
                 sr = new StreamReader(Mform.ExeFile_Directory() + "\\NPRG8650.hex");
-                //initial
-                StringBuilder NowString = new StringBuilder();
-                IntelHex = new IntelHexType();
-
                 HexDataTemp = sr.ReadToEnd();
                 // Lines must end in CRLF. A file with LF-only endings becomes one line, and only
                 // its first record is parsed.
@@ -394,9 +389,9 @@ namespace AldeZo
                     IntelHex = StringToIntelHexFormat(HexDataTempSplit[indexHex]);
                     if (IntelHex.RecTyp == 0)
                     {
-                        foreach (byte ii1 in IntelHex.Data)
+                        foreach (byte dataByte in IntelHex.Data)
                         {
-                            HEXFILE_DATA[HEXFILE_DATA_COUNT] = ii1;
+                            HEXFILE_DATA[HEXFILE_DATA_COUNT] = dataByte;
                             HEXFILE_DATA_COUNT++;
                         }
                     }
@@ -404,7 +399,6 @@ namespace AldeZo
                     // the file wins until the flag is cleared after the loop.
                     if ((IntelHex.RecLen == 2) && (GetStartAddressOk == false))
                     {
-                        DeviceRamStartAddress = 0;
                         // The two data bytes form the top half of the 32-bit address. For example,
                         // bytes 0x12 and 0x34 give 0x1234 in the upper 16 bits. The low 16 bits stay
                         // zero.
@@ -661,7 +655,6 @@ namespace AldeZo
             ushort ClipLength = 0;
             int IntervalCounter = 0;
             Mform.WaitHexStart.Reset();
-            pkt_buffer TxBuffer = new pkt_buffer(1040);
             // HexDataTempSplit and HEXFILE_DATA come from OpenFileSplit, which must have run
             // first. If it has not, this throws NullReferenceException.
             if (HexDataTempSplit.Length > 0)
@@ -823,21 +816,13 @@ namespace AldeZo
         public void ReceviceComportResponse()
         {
             byte[] RevBuffer = new byte[1024];
-            pkt_buffer TxBuffer = new pkt_buffer(1040);
             int iAckFail = 0;
             while (HexReceive_enable)
             {
-                TxBuffer.length = 0;
-
-                if (TxBuffer.buf != null)
-                    TxBuffer.buf.Initialize();
-
                 // The buffer is zeroed so that a timed-out read, which stores nothing, does not
                 // look like a leftover ACK.
                 for (int i = 0; i < RevBuffer.Length; i++)
                     RevBuffer[i] = 0;
-
-                TxBuffer.start_building_packet();
 
                 Recevice_packet(ref RevBuffer);
                 switch (RevBuffer[0])
@@ -860,7 +845,6 @@ namespace AldeZo
                     #region CMD_NAK
                     case CMD_NAK:
                         {
-                            iAckFail = 0;
                             // The NAK code is big-endian in bytes 1 and 2. For example, 0x00 0x05
                             // gives 5.
                             iAckFail = RevBuffer[1] << 8;
@@ -891,13 +875,9 @@ namespace AldeZo
         {
             byte[] RevBuffer = new byte[MaxPacketSize];
             uint RevLength = 0;
-            pkt_buffer TxBuffer = new pkt_buffer(1040);
             int iAckFail = 0;
             while (SDL_Receice_enable)
             {
-                RevLength = 0;
-                TxBuffer.length = 0;
-                TxBuffer.start_building_packet();
                 for (int i = 0; i < RevBuffer.Length; i++)
                     RevBuffer[i] = 0;
                 // The 1 ms sleep stops the loop from spinning when reads return at once.
@@ -927,7 +907,6 @@ namespace AldeZo
                         case SDLCMD_RestoreQcn:
                             break;
                         case SDLCMD_Error:
-                            iAckFail = 0;
                             // The 32-bit value is little-endian in bytes 1 to 4. For example, 0x10
                             // 0x00 0x00 0x00 gives 16.
                             iAckFail = RevBuffer[4];
@@ -971,7 +950,6 @@ namespace AldeZo
                             }
                             break;
                         case SDLCMD_Block_Written:
-                            iAckFail = 0;
                             iAckFail = RevBuffer[4];
                             iAckFail = (iAckFail << 8) + RevBuffer[3];
                             iAckFail = (iAckFail << 8) + RevBuffer[2];
@@ -1118,7 +1096,6 @@ namespace AldeZo
 
                 if (File.Exists(path))
                 {
-                    data = new byte[fs.Length];
                     using (BinaryReader br = new BinaryReader(fs))
                     {
                         data = br.ReadBytes((int)br.BaseStream.Length);
@@ -1198,9 +1175,9 @@ namespace AldeZo
             }
             // The table bytes follow the command and override flag unchanged. The packet size
             // limits how large the table file can be.
-            foreach (byte ii in sourceData)
+            foreach (byte tableByte in sourceData)
             {
-                pkt.add_byte_to_packet(ii);
+                pkt.add_byte_to_packet(tableByte);
             }
             pkt.finish_building_packet();
         }
