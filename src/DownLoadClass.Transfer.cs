@@ -20,7 +20,7 @@ namespace AldeZo
         {
             pkt_buffer TxPacket = new pkt_buffer(MaxPacketSize);
             SDLProgram_status SDLState;
-            int packetsCRC = 0;
+            int SdlpTryTimes = 0;
             byte[] PartitionImage;
             bool DownloadStatus = false;
             try
@@ -64,7 +64,7 @@ namespace AldeZo
                                     // through length.
                                     serialPort1.Write(TxPacket.buf, 0, TxPacket.length + 1);
                                     SDLState = SDLProgram_status.SDLP_HELLO_RSP;
-                                    packetsCRC = 0;
+                                    SdlpTryTimes = 0;
                                 }
                                 catch (Exception msg)
                                 {
@@ -88,11 +88,11 @@ namespace AldeZo
                                 else
                                 {
                                     Thread.Sleep(2);
-                                    packetsCRC++;
+                                    SdlpTryTimes++;
                                 }
                                 // The retry resends the hello without limit. Only
                                 // SDL_Transfer_enable can stop a device that never answers.
-                                if (packetsCRC > 1000)
+                                if (SdlpTryTimes > 1000)
                                 {
                                     SDLState = SDLProgram_status.SDLP_HELLO;
                                 }
@@ -108,7 +108,7 @@ namespace AldeZo
                                 {
                                     serialPort1.Write(TxPacket.buf, 0, TxPacket.length + 1);
                                     SDLState = SDLProgram_status.SDLP_CLOSE_RSP;
-                                    packetsCRC = 0;
+                                    SdlpTryTimes = 0;
                                 }
                                 catch (Exception msg)
                                 {
@@ -135,11 +135,11 @@ namespace AldeZo
                                 else
                                 {
                                     Thread.Sleep(2);
-                                    packetsCRC++;
+                                    SdlpTryTimes++;
                                 }
                                 // The budget here is ten times the hello budget, which leaves more
                                 // time for this reply.
-                                if (packetsCRC > 10000)
+                                if (SdlpTryTimes > 10000)
                                 {
                                     System.Windows.Forms.MessageBox.Show("SDLP_CLOSE_RSP TimeOut");
                                     SDLState = SDLProgram_status.SDLP_EXIT;
@@ -156,7 +156,7 @@ namespace AldeZo
                                 {
                                     serialPort1.Write(TxPacket.buf, 0, TxPacket.length + 1);
                                     SDLState = SDLProgram_status.SDLP_SECURITY_RSP;
-                                    packetsCRC = 0;
+                                    SdlpTryTimes = 0;
                                 }
                                 catch (Exception msg)
                                 {
@@ -178,9 +178,9 @@ namespace AldeZo
                                 else
                                 {
                                     Thread.Sleep(2);
-                                    packetsCRC++;
+                                    SdlpTryTimes++;
                                 }
-                                if (packetsCRC > 1000)
+                                if (SdlpTryTimes > 1000)
                                 {
                                     System.Windows.Forms.MessageBox.Show("SDLP_SECURITY_RSP TimeOut");
                                     SDLState = SDLProgram_status.SDLP_EXIT;
@@ -206,7 +206,7 @@ namespace AldeZo
                                     {
                                         serialPort1.Write(TxPacket.buf, 0, TxPacket.length + 1);
                                         SDLState = SDLProgram_status.SDLP_PARTITION_TABLE_RSP;
-                                        packetsCRC = 0;
+                                        SdlpTryTimes = 0;
                                     }
                                     catch (Exception msg)
                                     {
@@ -244,9 +244,9 @@ namespace AldeZo
                                 else
                                 {
                                     Thread.Sleep(2);
-                                    packetsCRC++;
+                                    SdlpTryTimes++;
                                 }
-                                if (packetsCRC > 10000)
+                                if (SdlpTryTimes > 10000)
                                 {
                                     System.Windows.Forms.MessageBox.Show("SDLP_PARTITION_TABLE_RSP TimeOut");
                                     SDLState = SDLProgram_status.SDLP_EXIT;
@@ -288,14 +288,14 @@ namespace AldeZo
                                     StreamingDL_ResetPacket(ref TxPacket);
                                     serialPort1.Write(TxPacket.buf, 0, TxPacket.length + 1);
                                     SDLState = SDLProgram_status.SDLP_RESET_RSP;
-                                    packetsCRC = 0;
+                                    SdlpTryTimes = 0;
                                 }
                                 else
                                 {
                                     Thread.Sleep(2);
-                                    packetsCRC++;
+                                    SdlpTryTimes++;
                                 }
-                                if (packetsCRC > 2000)
+                                if (SdlpTryTimes > 2000)
                                 {
                                     System.Windows.Forms.MessageBox.Show("SDLP_BACKUPQCN_RSP TimeOut");
                                     SDLState = SDLProgram_status.SDLP_EXIT;
@@ -317,12 +317,12 @@ namespace AldeZo
                                 else
                                 {
                                     Thread.Sleep(2);
-                                    packetsCRC++;
+                                    SdlpTryTimes++;
                                 }
                                 // A reset timeout sends the backup request again rather than
                                 // exiting. The loop can therefore repeat until the device answers
                                 // or transfers are disabled.
-                                if (packetsCRC > 1000)
+                                if (SdlpTryTimes > 1000)
                                 {
                                     System.Windows.Forms.MessageBox.Show("SDLP_RESET_RSP TimeOut");
                                     SDLState = SDLProgram_status.SDLP_BACKUPQCN;
