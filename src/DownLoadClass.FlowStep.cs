@@ -152,8 +152,8 @@ namespace AldeZo
 							myConnectHandle = QLIB.ConnectServer(GetThisDev_QcnPort);
 							// The same 15000 timeout is applied to both timeout types 2 and 1 so
 							// that long NV reads are not cut off.
-							QLIB.ConfigureTimeOut(myConnectHandle, 2u, 15000u);
-							QLIB.ConfigureTimeOut(myConnectHandle, 1u, 15000u);
+							QLIB.ConfigureTimeOut(myConnectHandle, 2, 15000);
+							QLIB.ConfigureTimeOut(myConnectHandle, 1, 15000);
 							// This records that a server connection is open. The final lock step
 							// uses it to decide whether to disconnect first.
 							Security_Lock.Flg_NowIsInServer_Setting(true);
@@ -1319,8 +1319,8 @@ namespace AldeZo
 																if (GetThisDev_QcnPort != 9999)
 																{
 																	myConnectHandle = QLIB.ConnectServer(GetThisDev_QcnPort);
-																	QLIB.ConfigureTimeOut(myConnectHandle, 2u, 15000u);
-																	QLIB.ConfigureTimeOut(myConnectHandle, 1u, 15000u);
+																	QLIB.ConfigureTimeOut(myConnectHandle, 2, 15000);
+																	QLIB.ConfigureTimeOut(myConnectHandle, 1, 15000);
 																	if (QLIB.IsPhoneConnected(myConnectHandle) == 1)
 																	{
 																		Debug_log.Log("[Restore] : Pass IsPhoneConnected()", DlcWriter);
